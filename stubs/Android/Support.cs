@@ -16,6 +16,7 @@ namespace Android.Support.V4.App
 	public class Fragment : Java.Lang.Object
 	{
 		public FragmentActivity Activity { get; internal set; }
+		public string Tag { get; internal set; }
 
 		internal virtual void Create()
 		{
@@ -51,7 +52,7 @@ namespace Android.Support.V4.App
 
 		public FragmentTransaction Replace(int containerViewId, Fragment fragment, string tag = null)
 		{
-			_operations.Add(() => _manager.Add(containerViewId, fragment));
+			_operations.Add(() => _manager.Add(containerViewId, fragment, tag));
 			return this;
 		}
 
@@ -85,14 +86,20 @@ namespace Android.Support.V4.App
 			return pending.Count > 0;
 		}
 
-		internal void Add(int containerViewId, Fragment fragment)
+		public Fragment FindFragmentByTag(string tag) => Fragments.FirstOrDefault(f => f.Tag == tag);
+
+		internal void Add(int containerViewId, Fragment fragment, string tag)
 		{
 			var container = (ViewGroup)_activity.FindViewById(containerViewId);
 			container.RemoveAllViews();
-			Fragments.ForEach(f => f.OnPause());
+			if (_activity.IsResumed)
+			{
+				Fragments.ForEach(f => f.OnPause());
+			}
 			Fragments.Clear();
 			Fragments.Add(fragment);
 			fragment.Activity = _activity;
+			fragment.Tag = tag;
 			fragment.Create();
 			container.AddView(fragment.OnCreateView(new LayoutInflater(), container, null));
 			if (_activity.IsResumed)
@@ -114,17 +121,24 @@ namespace Android.Support.V4.App
 
 		internal override void Resume()
 		{
+			var wasResumed = IsResumed;
 			base.Resume();
 			IsResumed = !Device.HomeInFront;
+			if (!wasResumed && IsResumed)
+			{
+				SupportFragmentManager.Fragments.ForEach(f => f.OnResume());
+			}
 			SupportFragmentManager.ExecutePendingTransactions();
-			SupportFragmentManager.Fragments.ForEach(f => f.OnResume());
 		}
 
 		internal override void Pause()
 		{
+			if (IsResumed)
+			{
+				IsResumed = false;
+				SupportFragmentManager.Fragments.ForEach(f => f.OnPause());
+			}
 			base.Pause();
-			IsResumed = false;
-			SupportFragmentManager.Fragments.ForEach(f => f.OnPause());
 		}
 	}
 }
