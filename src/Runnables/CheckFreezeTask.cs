@@ -81,7 +81,7 @@ namespace KioskAndroid.Runnables
                             }
                             queryValues.Add("refreshReason", "KioskAndroidFreeze");
 
-                            urlToBeLoaded = uri.Scheme + "://" + uri.Host + uri.AbsolutePath + "?" + queryValues;
+                            urlToBeLoaded = uri.Scheme + "://" + uri.Authority + uri.AbsolutePath + "?" + queryValues;
                         }
 
                         KioskActivity.KioskActivityInstance.LoadUrl(urlToBeLoaded);

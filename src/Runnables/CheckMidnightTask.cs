@@ -65,7 +65,7 @@ namespace KioskAndroid.Runnables
                 // two reloads apart.
                 queryValues.Add("refreshReason", "KioskAndroidFreeze");
 
-                urlToBeLoaded = uri.Scheme + "://" + uri.Host + uri.AbsolutePath + "?" + queryValues;
+                urlToBeLoaded = uri.Scheme + "://" + uri.Authority + uri.AbsolutePath + "?" + queryValues;
             }
 
             KioskActivity.KioskActivityInstance.LoadUrl(urlToBeLoaded);
