@@ -138,6 +138,12 @@ namespace Android
 				service.OnDestroy();
 			}
 			Kill();
+			// The app's threads end with the device; those that its services stopped are let finish.
+			lock (Java.Lang.Thread.Started)
+			{
+				Java.Lang.Thread.Started.ForEach(t => t.Join(1000));
+				Java.Lang.Thread.Started.Clear();
+			}
 		}
 
 		internal static void Kill()

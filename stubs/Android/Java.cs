@@ -68,11 +68,16 @@ namespace Java.Lang
 
 	public class Thread : Object
 	{
+		internal static readonly System.Collections.Generic.List<System.Threading.Thread> Started = new System.Collections.Generic.List<System.Threading.Thread>();
 		readonly System.Threading.Thread _thread;
 
 		public Thread(IRunnable runnable)
 		{
 			_thread = new System.Threading.Thread(runnable.Run) { IsBackground = true };
+			lock (Started)
+			{
+				Started.Add(_thread);
+			}
 		}
 
 		public bool IsAlive => _thread.IsAlive;
