@@ -70,13 +70,8 @@ namespace Android.Content
 
 		public string Action { get; }
 		public Type ComponentType { get; }
-		public ActivityFlags Flags { get; private set; }
 
-		public Intent SetFlags(ActivityFlags flags)
-		{
-			Flags = flags;
-			return this;
-		}
+		public Intent SetFlags(ActivityFlags flags) => this;
 	}
 
 	[Flags]

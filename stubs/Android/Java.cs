@@ -80,7 +80,6 @@ namespace Java.Lang
 			}
 		}
 
-		public bool IsAlive => _thread.IsAlive;
 		public void Start() => _thread.Start();
 		public void Interrupt() => _thread.Interrupt();
 

@@ -2,7 +2,6 @@
 // Handler, the screen's PowerManager, the process, StrictMode, the log and the sound pool.
 using System;
 using System.Collections.Generic;
-using System.Text.RegularExpressions;
 using Android.Content;
 
 namespace Android.OS
@@ -10,7 +9,6 @@ namespace Android.OS
 	public enum BuildVersionCodes
 	{
 		Kitkat = 19,
-		Lollipop = 21,
 		M = 23,
 		N = 24,
 		P = 28

@@ -166,28 +166,24 @@ namespace Android.Support.V7.Preferences
 
 		public class PreferenceClickEventArgs : EventArgs
 		{
-			public PreferenceClickEventArgs(bool handled, Preference preference)
+			public PreferenceClickEventArgs(bool handled)
 			{
 				Handled = handled;
-				Preference = preference;
 			}
 
 			public bool Handled { get; set; }
-			public Preference Preference { get; }
 		}
 
 		public class PreferenceChangeEventArgs : EventArgs
 		{
-			public PreferenceChangeEventArgs(bool handled, Preference preference, object newValue)
+			public PreferenceChangeEventArgs(bool handled, object newValue)
 			{
 				Handled = handled;
-				Preference = preference;
 				NewValue = newValue;
 			}
 
 			/// <summary>True accepts the new value.</summary>
 			public bool Handled { get; set; }
-			public Preference Preference { get; }
 			public object NewValue { get; }
 		}
 
@@ -198,7 +194,7 @@ namespace Android.Support.V7.Preferences
 		public void PerformClick()
 		{
 			OnClick();
-			PreferenceClick?.Invoke(this, new PreferenceClickEventArgs(true, this));
+			PreferenceClick?.Invoke(this, new PreferenceClickEventArgs(true));
 		}
 
 		protected virtual void OnClick()
@@ -212,7 +208,7 @@ namespace Android.Support.V7.Preferences
 			{
 				return true;
 			}
-			var args = new PreferenceChangeEventArgs(true, this, newValue);
+			var args = new PreferenceChangeEventArgs(true, newValue);
 			PreferenceChange(this, args);
 			return args.Handled;
 		}

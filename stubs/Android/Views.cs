@@ -37,10 +37,8 @@ namespace Android.Views
 
 		public View(Context context)
 		{
-			Context = context;
 		}
 
-		public Context Context { get; }
 		public int Id { get; set; }
 		public StatusBarVisibility SystemUiVisibility { get; set; }
 		public Views.Animations.Animation Animation { get; private set; }

@@ -48,7 +48,6 @@ namespace Android.Webkit
 
 	public enum ClientError
 	{
-		Unknown = -1,
 		Connect = -6,
 		FileNotFound = -14
 	}
