@@ -23,7 +23,7 @@ namespace KioskAndroid.Tests
 			Assert.Equal(page, kiosk.WebView.Url);
 
 			Kiosk.Page("getTimestamp", Heartbeat(121.5));
-			kiosk.CheckFreezeTask.Run();
+			Device.RunDue();
 			Assert.Equal("about:blank", kiosk.WebView.Url);
 			kiosk.CheckFreezeTask.Run();
 			Assert.Equal("GET /display.mvc/show/1?id=7&refreshReason=KioskAndroidFreeze", server.Last);
@@ -77,7 +77,7 @@ namespace KioskAndroid.Tests
 			Assert.Equal("GET /display.mvc/show/1?refreshReason=KioskAndroidWiFiReconnect", server.Last);
 
 			Device.WifiEnabled = false;
-			kiosk.CheckWifiConnectionTask.Run();
+			Device.RunDue();
 			Assert.True(Device.WifiEnabled && Device.WifiConnected);
 		}
 
