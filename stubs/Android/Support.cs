@@ -22,7 +22,7 @@ namespace Android.Support.V4.App
 		{
 		}
 
-		public virtual View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState) => new FrameLayoutView(Activity);
+		public virtual View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState) => new Android.Widget.FrameLayout(Activity);
 
 		public virtual void OnResume()
 		{
@@ -30,13 +30,6 @@ namespace Android.Support.V4.App
 
 		public virtual void OnPause()
 		{
-		}
-
-		class FrameLayoutView : ViewGroup
-		{
-			public FrameLayoutView(Context context) : base(context)
-			{
-			}
 		}
 	}
 
@@ -215,8 +208,24 @@ namespace Android.Support.V7.Preferences
 
 		internal bool ShouldPersist => Persistent && Key != null;
 
-		/// <summary>Reads the stored value, storing the XML default first where there is none yet.</summary>
-		internal virtual void SetInitialValue()
+		/// <summary>Takes the stored value, storing the XML default first where there is none yet.</summary>
+		internal void SetInitialValue()
+		{
+			if (ShouldPersist && SharedPreferences.Contains(Key))
+			{
+				Restore();
+			}
+			else if (DefaultValue != null)
+			{
+				SetDefault(DefaultValue);
+			}
+		}
+
+		internal virtual void Restore()
+		{
+		}
+
+		internal virtual void SetDefault(string value)
 		{
 		}
 
@@ -289,17 +298,8 @@ namespace Android.Support.V7.Preferences
 			}
 		}
 
-		internal override void SetInitialValue()
-		{
-			if (ShouldPersist && SharedPreferences.Contains(Key))
-			{
-				_checked = SharedPreferences.GetBoolean(Key, false);
-			}
-			else if (DefaultValue != null)
-			{
-				Checked = bool.Parse(DefaultValue);
-			}
-		}
+		internal override void Restore() => _checked = SharedPreferences.GetBoolean(Key, false);
+		internal override void SetDefault(string value) => Checked = bool.Parse(value);
 	}
 
 	public class CheckBoxPreference : TwoStatePreference
@@ -320,17 +320,8 @@ namespace Android.Support.V7.Preferences
 			}
 		}
 
-		internal override void SetInitialValue()
-		{
-			if (ShouldPersist && SharedPreferences.Contains(Key))
-			{
-				_text = SharedPreferences.GetString(Key, null);
-			}
-			else if (DefaultValue != null)
-			{
-				Text = DefaultValue;
-			}
-		}
+		internal override void Restore() => _text = SharedPreferences.GetString(Key, null);
+		internal override void SetDefault(string value) => Text = value;
 	}
 
 	public class ListPreference : Preference
@@ -350,17 +341,8 @@ namespace Android.Support.V7.Preferences
 		/// <summary>Shown as Android formats a list's summary: %% shows as %.</summary>
 		public override string Summary { get => base.Summary?.Replace("%%", "%"); set => base.Summary = value; }
 
-		internal override void SetInitialValue()
-		{
-			if (ShouldPersist && SharedPreferences.Contains(Key))
-			{
-				_value = SharedPreferences.GetString(Key, null);
-			}
-			else if (DefaultValue != null)
-			{
-				Value = DefaultValue;
-			}
-		}
+		internal override void Restore() => _value = SharedPreferences.GetString(Key, null);
+		internal override void SetDefault(string value) => Value = value;
 	}
 
 	public abstract class PreferenceFragmentCompat : Fragment
