@@ -142,15 +142,18 @@ namespace KioskAndroid
 
 				if (mngr == null) { return false; }
 				bool result;
-				// API 21 and later read the app's own tasks. Older versions take the single top
-				// running task. The kiosk and settings screens are matched by full component name,
-				// and the QR screen by its suffix.
+				// API 21 and later read the app's own tasks, whose top stays the same while another
+				// app is in front, so the app's process must be in the foreground as well. Older
+				// versions take the single top running task. The kiosk and settings screens are
+				// matched by full component name, and the QR screen by its suffix.
 				if ((int)Build.VERSION.SdkInt >= 21)
 				{
 					var returnList = mngr.AppTasks;
-					result = returnList[0].TaskInfo.TopActivity.ToString().Equals("ComponentInfo{com.telsavex.kiosk/kioskandroid.KioskActivity}", System.StringComparison.OrdinalIgnoreCase)
+					var processInfo = new ActivityManager.RunningAppProcessInfo();
+					ActivityManager.GetMyMemoryState(processInfo);
+					result = returnList.Count > 0 && processInfo.Importance == Importance.Foreground && (returnList[0].TaskInfo.TopActivity.ToString().Equals("ComponentInfo{com.telsavex.kiosk/kioskandroid.KioskActivity}", System.StringComparison.OrdinalIgnoreCase)
 						   || returnList[0].TaskInfo.TopActivity.ToString().Equals("ComponentInfo{com.telsavex.kiosk/kioskandroid.SettingsActivity}", System.StringComparison.OrdinalIgnoreCase)
-						   || returnList[0].TaskInfo.TopActivity.ToString().EndsWith(".QrFragmentActivity}", System.StringComparison.OrdinalIgnoreCase);
+						   || returnList[0].TaskInfo.TopActivity.ToString().EndsWith(".QrFragmentActivity}", System.StringComparison.OrdinalIgnoreCase));
 				}
 				else
 				{

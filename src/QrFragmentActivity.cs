@@ -14,10 +14,10 @@ using ZXing.Net.Mobile.Android;
 namespace KioskAndroid
 {
     /// <summary>
-    /// Handling orientation and keyboard changes itself keeps the activity, and with it the running
-    /// scanner fragment, from being recreated on rotation.
+    /// Handling orientation, screen size and keyboard changes itself keeps the activity, and with it
+    /// the running scanner fragment, from being recreated on rotation.
     /// </summary>
-    [Activity(Label = "QrFragmentActivity", ConfigurationChanges = ConfigChanges.Orientation | ConfigChanges.KeyboardHidden)]
+    [Activity(Label = "QrFragmentActivity", ConfigurationChanges = ConfigChanges.Orientation | ConfigChanges.KeyboardHidden | ConfigChanges.ScreenSize)]
     public class QrFragmentActivity : FragmentActivity
     {
         public MobileBarcodeScanningOptions ScannerOptions { get; private set; }
@@ -86,6 +86,10 @@ namespace KioskAndroid
                 SupportFragmentManager
                     .ExecutePendingTransactions();
             }
+            else
+            {
+                _scanFragment.StartScanning(HandleScanResult, ScannerOptions);
+            }
         }
 
         public override void OnRequestPermissionsResult(int requestCode, string[] permissions, Permission[] grantResults)
@@ -95,8 +99,8 @@ namespace KioskAndroid
 
         protected override void OnPause()
         {
-            // Releases the camera while paused. Scanning restarts only when the fragment's view is
-            // created again.
+            // Releases the camera while paused. OnResume starts scanning again on the reused
+            // fragment.
             _scanFragment?.StopScanning();
             base.OnPause();
         }
@@ -110,7 +114,7 @@ namespace KioskAndroid
             if (result == null || string.IsNullOrEmpty(result.Text))
             {
                 Log.Info("QRSCAN", "No result from scanning");
-                Toast.MakeText(this, "Scanning Cancelled", ToastLength.Long).Show();
+                RunOnUiThread(() => Toast.MakeText(this, "Scanning Cancelled", ToastLength.Long).Show());
                 return;
             }
 

@@ -46,7 +46,7 @@ namespace KioskAndroid.Runnables
                     }
                     queryValues.Add("refreshReason", "KioskAndroidWiFiReconnect");
 
-                    var loadUrl = uri.Scheme + "://" + uri.Authority + uri.AbsolutePath + "?" + queryValues;
+                    var loadUrl = uri.Scheme + "://" + uri.Authority + uri.AbsolutePath + "?" + queryValues + uri.Fragment;
                     KioskActivity.KioskActivityInstance.LoadUrl(loadUrl);
                     KioskActivity.KioskActivityInstance.LastisWifiConnectionAvailable = true;
 

@@ -81,7 +81,7 @@ namespace KioskAndroid.Runnables
                             }
                             queryValues.Add("refreshReason", "KioskAndroidFreeze");
 
-                            urlToBeLoaded = uri.Scheme + "://" + uri.Authority + uri.AbsolutePath + "?" + queryValues;
+                            urlToBeLoaded = uri.Scheme + "://" + uri.Authority + uri.AbsolutePath + "?" + queryValues + uri.Fragment;
                         }
 
                         KioskActivity.KioskActivityInstance.LoadUrl(urlToBeLoaded);
@@ -120,8 +120,8 @@ namespace KioskAndroid.Runnables
             if ((int)Android.OS.Build.VERSION.SdkInt >= 21)
             {
                 var taskInfo = am.AppTasks;
-                return ((taskInfo[0].TaskInfo.TopActivity.ToString()).Equals("ComponentInfo{com.telsavex.kiosk/kioskandroid.KioskActivity}", StringComparison.OrdinalIgnoreCase))
-                    || (taskInfo[0].TaskInfo.TopActivity.ToString()).EndsWith(".QrFragmentActivity}", StringComparison.OrdinalIgnoreCase);
+                return taskInfo.Count > 0 && (((taskInfo[0].TaskInfo.TopActivity.ToString()).Equals("ComponentInfo{com.telsavex.kiosk/kioskandroid.KioskActivity}", StringComparison.OrdinalIgnoreCase))
+                    || (taskInfo[0].TaskInfo.TopActivity.ToString()).EndsWith(".QrFragmentActivity}", StringComparison.OrdinalIgnoreCase));
             }
             else
             {

@@ -32,10 +32,11 @@ namespace KioskAndroid.Runnables
 
             if ((int)Android.OS.Build.VERSION.SdkInt >= 23)
             {
-                // With no active network nothing is done; reconnect is tried only when a network
-                // exists but is not connected.
+                // Reconnect is tried with no active network, or when the active one is not
+                // connected.
                 if (connectivityManager.ActiveNetwork == null )
                 {
+                    manager.Reconnect();
                     return;
                 }
 

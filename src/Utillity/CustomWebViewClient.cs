@@ -57,15 +57,16 @@ namespace KioskAndroid.Utillity
             base.OnPageFinished(view, url);
             Log.Debug(Constants.Tag, $@"OnPageFinished Setting latest successful URL: {url}");
             // Every finished page is recorded, and the freeze, midnight and Wi-Fi tasks reload
-            // from this value.
+            // from this value. A finished page also ends any run of authentication tries.
             KioskActivity.KioskActivityInstance.KioskPreferences.SetLatestSuccessfulUrl(url, false);
+            _retryCount = 0;
         }
 
         public override void OnReceivedError(WebView view, IWebResourceRequest request, WebResourceError error)
         {
-            // Errors from localhost:8080 are ignored so the current page is not swapped for the
-            // fail page.
-            if (request.Url.Host == "localhost" && request.Url.Port == 8080)
+            // Errors of a sub-resource, such as an image, and from localhost:8080 are ignored so the
+            // current page is not swapped for the fail page.
+            if (!request.IsForMainFrame || (request.Url.Host == "localhost" && request.Url.Port == 8080))
             {
                 // skip since the touchscreen is trying to access its own screen
                 return;
@@ -135,8 +136,8 @@ namespace KioskAndroid.Utillity
             }
             else
             {
-                // The counter belongs to the client instance and resets only after a cancel, so
-                // attempts add up across pages.
+                // The counter belongs to the client instance and resets after a cancel or a
+                // finished page.
                 _retryCount++;
                 handler.Proceed(username, password);
             }

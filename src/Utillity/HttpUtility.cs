@@ -79,7 +79,8 @@ namespace KioskAndroid.Utillity
         /// <summary>
         /// HTML entities are decoded first, so "&amp;amp;" acts as a separator. Pairs split on
         /// "&amp;", and only the first "=" separates name from value: "a=1&amp;b=x=y" gives a:"1"
-        /// and b:"x=y". A repeated name throws, because Add rejects duplicate keys.
+        /// and b:"x=y". A pair without "=", or the empty one after a trailing "&amp;", has no name
+        /// and is skipped. A repeated name throws, because Add rejects duplicate keys.
         /// </summary>
         internal static void ParseQueryString(string query, Encoding encoding, Dictionary<string, string> result)
         {
@@ -138,7 +139,8 @@ namespace KioskAndroid.Utillity
                 }
                 string value = WebUtility.UrlDecode(decoded.Substring(valuePos, valueEnd - valuePos));
 
-                result.Add(name, value);
+                if (name != null)
+                    result.Add(name, value);
                 if (namePos == -1)
                     break;
             }

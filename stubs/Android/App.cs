@@ -402,6 +402,12 @@ namespace Android.App
 		}
 	}
 
+	public enum Importance
+	{
+		Foreground = 100,
+		Background = 400
+	}
+
 	public class ActivityManager : Java.Lang.Object
 	{
 		public class RunningTaskInfo : Java.Lang.Object
@@ -421,6 +427,15 @@ namespace Android.App
 
 		/// <summary>The device's front task first.</summary>
 		public IList<RunningTaskInfo> GetRunningTasks(int maxNum) => new List<RunningTaskInfo> { new RunningTaskInfo { TopActivity = Device.TopComponent(false) } };
+
+		public class RunningAppProcessInfo : Java.Lang.Object
+		{
+			public Importance Importance { get; set; }
+		}
+
+		/// <summary>The app's process is in the foreground while one of its activities is in front.</summary>
+		public static void GetMyMemoryState(RunningAppProcessInfo outState)
+			=> outState.Importance = Device.HasActivities && !Device.HomeInFront ? Importance.Foreground : Importance.Background;
 	}
 
 	public class AlertDialog : Java.Lang.Object

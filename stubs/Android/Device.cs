@@ -42,7 +42,17 @@ namespace Android
 		/// <summary>The app has ended (Process.KillProcess): the main loop stops.</summary>
 		public static bool Killed { get; private set; }
 		public static bool HomeInFront { get; private set; }
-		public static bool ScreenOn { get; set; } = true;
+		static bool _screenOn = true;
+		/// <summary>The screen; switching it off pauses the activity in front, switching it on resumes it.</summary>
+		public static bool ScreenOn
+		{
+			get => _screenOn;
+			set
+			{
+				_screenOn = value;
+				RunOnMainThread(() => { if (value) Top?.Resume(); else Top?.Pause(); });
+			}
+		}
 		/// <summary>Moves the device clock, like the date setting; Calendar reads it.</summary>
 		public static TimeSpan ClockOffset { get; set; }
 		public static DateTimeOffset Now => DateTimeOffset.Now + ClockOffset;

@@ -44,6 +44,7 @@ namespace Android.Webkit
 	public interface IWebResourceRequest
 	{
 		Android.Net.Uri Url { get; }
+		bool IsForMainFrame { get; }
 	}
 
 	public enum ClientError
@@ -115,6 +116,8 @@ namespace Android.Webkit
 		class Request : IWebResourceRequest
 		{
 			public Android.Net.Uri Url { get; set; }
+			// The stand-in loads pages alone, never their sub-resources.
+			public bool IsForMainFrame => true;
 		}
 
 		WebViewClient _client = new WebViewClient();

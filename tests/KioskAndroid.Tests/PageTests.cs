@@ -1,5 +1,6 @@
 using System;
 using Android;
+using Android.Webkit;
 using KioskAndroid.Utillity;
 using Xunit;
 
@@ -7,6 +8,12 @@ namespace KioskAndroid.Tests
 {
 	public class PageTests
 	{
+		class Image : IWebResourceRequest
+		{
+			public Android.Net.Uri Url => Android.Net.Uri.Parse("http://127.0.0.1:1/logo.png");
+			public bool IsForMainFrame => false;
+		}
+
 		[Fact]
 		public void KioskShowsTheWelcomePageThenKeepsTheDisplayPageItFinished()
 		{
@@ -20,6 +27,11 @@ namespace KioskAndroid.Tests
 			kiosk.LoadUrl("http://127.0.0.1:1/display.mvc/show/2");
 			Assert.Equal("file:///android_asset/error.html", kiosk.WebView.Url);
 			Assert.Equal(server.Root + "/display.mvc/show/1?id=7", kiosk.KioskPreferences.GetLatestSuccessfulUrl());
+
+			// A failed image of the page leaves the page as it is.
+			kiosk.LoadUrl(server.Root + "/news.html");
+			new CustomWebViewClient().OnReceivedError(kiosk.WebView, new Image(), new WebResourceError());
+			Assert.Equal(server.Root + "/news.html", kiosk.WebView.Url);
 
 			kiosk = Kiosk.Restart(Device.DataDir);
 			Assert.Equal(server.Root + "/display.mvc/show/1?id=7", kiosk.WebView.Url);
@@ -50,6 +62,7 @@ namespace KioskAndroid.Tests
 			Assert.Equal("a=1&b=x=y&c= d", query.ToString());
 			Assert.Equal(2, HttpUtility.ParseQueryString("a=1&amp;b=2").Count);
 			Assert.Empty(HttpUtility.ParseQueryString("?"));
+			Assert.Equal("a=1", HttpUtility.ParseQueryString("a=1&b&").ToString());
 			Assert.Throws<ArgumentException>(() => HttpUtility.ParseQueryString("a=1&a=2"));
 			Assert.Throws<ArgumentNullException>(() => HttpUtility.ParseQueryString(null));
 		}

@@ -34,6 +34,8 @@ namespace KioskAndroid.Tests
 			Assert.Same(scanner, Device.Top);
 			Assert.Empty(kiosk.WebView.EvaluatedScripts);
 
+			Device.ScreenOn = false;
+			Device.ScreenOn = true;
 			ShowToCamera(BarcodeFormat.QR_CODE, "visitor-42");
 			Assert.Equal("onQrScanCompleted(\"visitor-42\")", Assert.Single(kiosk.WebView.EvaluatedScripts));
 			Assert.Same(kiosk, Device.Top);

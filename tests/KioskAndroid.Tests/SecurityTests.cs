@@ -73,8 +73,13 @@ namespace KioskAndroid.Tests
 			Assert.Equal(Constants.WelcomeUrl, kiosk.KioskPreferences.GetLatestSuccessfulUrl());
 
 			kiosk.KioskPreferences.SetAdPassword("secret");
-			kiosk.LoadUrl(page);
+			var toasts = Device.Toasts.Count;
+			for (var i = 0; i < 6; i++)
+			{
+				kiosk.LoadUrl(page);
+			}
 			Assert.Equal(page, kiosk.KioskPreferences.GetLatestSuccessfulUrl());
+			Assert.Equal(toasts, Device.Toasts.Count);
 		}
 
 		[Fact]

@@ -1,6 +1,7 @@
 using System;
 using Android;
 using Android.Net;
+using Android.Net.Wifi;
 using Android.OS;
 using Xunit;
 
@@ -15,7 +16,7 @@ namespace KioskAndroid.Tests
 		{
 			using var server = new Server();
 			var kiosk = Kiosk.Start();
-			var page = server.Root + "/display.mvc/show/1?id=7";
+			var page = server.Root + "/display.mvc/show/1?id=7#top";
 			kiosk.LoadUrl(page);
 
 			Kiosk.Page("getTimestamp", Heartbeat(120.5));
@@ -27,6 +28,7 @@ namespace KioskAndroid.Tests
 			Assert.Equal("about:blank", kiosk.WebView.Url);
 			kiosk.CheckFreezeTask.Run();
 			Assert.Equal("GET /display.mvc/show/1?id=7&refreshReason=KioskAndroidFreeze", server.Last);
+			Assert.EndsWith("#top", kiosk.WebView.Url);
 		}
 
 		[Fact]
@@ -48,7 +50,7 @@ namespace KioskAndroid.Tests
 		{
 			using var server = new Server();
 			var kiosk = Kiosk.Start(("MIDNIGHT", false));
-			kiosk.LoadUrl(server.Root + "/display.mvc/show/1");
+			kiosk.LoadUrl(server.Root + "/display.mvc/show/1#top");
 			Device.ClockOffset = TimeSpan.FromDays(1);
 			kiosk.CheckMidnightTask.Run();
 			Assert.Single(server.Requests);
@@ -58,6 +60,7 @@ namespace KioskAndroid.Tests
 			kiosk.CheckMidnightTask.Run();
 			Assert.Equal(2, server.Requests.Count);
 			Assert.Equal("GET /display.mvc/show/1?refreshReason=KioskAndroidFreeze", server.Last);
+			Assert.EndsWith("#top", kiosk.WebView.Url);
 		}
 
 		[Fact]
@@ -65,7 +68,7 @@ namespace KioskAndroid.Tests
 		{
 			using var server = new Server();
 			var kiosk = Kiosk.Start();
-			kiosk.LoadUrl(server.Root + "/display.mvc/show/1");
+			kiosk.LoadUrl(server.Root + "/display.mvc/show/1#top");
 
 			Device.AccessPointInRange = false;
 			Assert.Equal(Resource.Drawable.Wifierror, kiosk.WifiStatusView.ImageResource);
@@ -75,10 +78,14 @@ namespace KioskAndroid.Tests
 			Assert.Equal(0, kiosk.WifiStatusView.ImageResource);
 			Assert.Null(kiosk.WifiStatusView.Animation);
 			Assert.Equal("GET /display.mvc/show/1?refreshReason=KioskAndroidWiFiReconnect", server.Last);
+			Assert.EndsWith("#top", kiosk.WebView.Url);
 
 			Device.WifiEnabled = false;
 			Device.RunDue();
 			Assert.True(Device.WifiEnabled && Device.WifiConnected);
+			new WifiManager().Disconnect();
+			kiosk.CheckWifiConnectionTask.Run();
+			Assert.True(Device.WifiConnected);
 		}
 
 		[Fact]

@@ -14,10 +14,22 @@ namespace KioskAndroid.Tests
 			Device.ScreenOn = false;
 			Assert.True(Kiosk.WaitFor(() => Device.ScreenOn));
 
+			// From API 21 the app's own task still has the kiosk on top while another app is in front.
+			Device.PressHome();
+			Assert.True(Kiosk.WaitFor(() => !Device.HomeInFront));
+			Assert.Same(kiosk, Device.Top);
+
 			Build.VERSION.SdkInt = BuildVersionCodes.Kitkat;
 			Device.PressHome();
 			Assert.True(Kiosk.WaitFor(() => !Device.HomeInFront));
 			Assert.Same(kiosk, Device.Top);
+
+			// Back ends the kiosk and leaves the app with no task; the kiosk's tasks still run.
+			Build.VERSION.SdkInt = BuildVersionCodes.P;
+			Device.PressBack();
+			kiosk.CheckFreezeTask.Run();
+			kiosk.CheckMidnightTask.Run();
+			Assert.True(Kiosk.WaitFor(() => Device.Top is KioskActivity));
 		}
 
 		[Fact]
@@ -32,12 +44,7 @@ namespace KioskAndroid.Tests
 			PositionCheckerService.LatestActivity = PositionCheckerService.Activity.Setting;
 			Assert.False(Kiosk.WaitFor(() => !Device.HomeInFront, 5));
 
-			// From API 21 the app's own task is read, and its top is still the kiosk.
 			PositionCheckerService.LatestActivity = PositionCheckerService.Activity.Kiosk;
-			Build.VERSION.SdkInt = BuildVersionCodes.P;
-			Assert.False(Kiosk.WaitFor(() => !Device.HomeInFront, 5));
-
-			Build.VERSION.SdkInt = BuildVersionCodes.Kitkat;
 			kiosk.StopService(new Intent(kiosk, typeof(PositionCheckerService)));
 			Assert.False(PositionCheckerService.IsRunning);
 			Assert.False(Kiosk.WaitFor(() => !Device.HomeInFront, 5));
