@@ -42,7 +42,7 @@ namespace KioskAndroid
 			LatestActivity = Activity.Kiosk;
 			base.OnStartCommand(intent, flags, startId);
 			IsRunning = true;
-			_thread = new Thread(new RunnableAnonymousInnerClassHelper(ApplicationContext, Application));
+			_thread = new Thread(new PositionCheckerLoop(ApplicationContext, Application));
 			_thread.Start();
 			return StartCommandResult.Sticky;
 		}
@@ -64,9 +64,9 @@ namespace KioskAndroid
 			base.OnDestroy();
 		}
 
-		class RunnableAnonymousInnerClassHelper : Java.Lang.Object, IRunnable
+		class PositionCheckerLoop : Java.Lang.Object, IRunnable
 		{
-			public RunnableAnonymousInnerClassHelper(Context context, Application application)
+			public PositionCheckerLoop(Context context, Application application)
 			{
 				ApplicationContext = context;
 				CurrentApplication = application;
