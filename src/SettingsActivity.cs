@@ -118,7 +118,7 @@ namespace KioskAndroid
             {
                 reminderDialogueBuilder.SetView(layout);
                 reminderDialogueBuilder.SetTitle("Reminder");
-                reminderDialogueBuilder.SetPositiveButton("Ok", (Sender, args) => { });
+                reminderDialogueBuilder.SetPositiveButton("Ok", (sender, args) => { });
                 reminderCheckerDialogue = reminderDialogueBuilder.Create();
             }
 

@@ -33,11 +33,11 @@ namespace KioskAndroid
         {
             if (key == "KIOSK_BRIGHTNESS")
             {
-                if (FindPreference(key) is ListPreference brightenssPreference)
+                if (FindPreference(key) is ListPreference brightnessPreference)
                 {
                     // The stored value is a fraction parsed with the invariant culture. For
                     // example, "0.5" gives 0.5 × 100 = 50, shown as "Brightness 50%%".
-                    brightenssPreference.Summary = "Brightness " + (float.Parse(brightenssPreference.Value, CultureInfo.InvariantCulture.NumberFormat) * 100f).ToString() + "%%";
+                    brightnessPreference.Summary = "Brightness " + (float.Parse(brightnessPreference.Value, CultureInfo.InvariantCulture.NumberFormat) * 100f).ToString() + "%%";
                 }
             }
 
@@ -90,10 +90,10 @@ namespace KioskAndroid
         /// </summary>
         private async void SetupSummary()
         {
-            if (FindPreference("KIOSK_BRIGHTNESS") is ListPreference brightenssPreference)
+            if (FindPreference("KIOSK_BRIGHTNESS") is ListPreference brightnessPreference)
             {
-                brightenssPreference.Summary = "Brightness " + (float.Parse(brightenssPreference.Value, CultureInfo.InvariantCulture.NumberFormat) * 100f).ToString() + "%%";
-                brightenssPreference.PreferenceChange += BrightnessPreferenceChange;
+                brightnessPreference.Summary = "Brightness " + (float.Parse(brightnessPreference.Value, CultureInfo.InvariantCulture.NumberFormat) * 100f).ToString() + "%%";
+                brightnessPreference.PreferenceChange += BrightnessPreferenceChange;
             }
             if (FindPreference("ADPASSWORD") is EditTextPreference adPassword)
             {
@@ -133,7 +133,7 @@ namespace KioskAndroid
             var helpButton = FindPreference("KIOSK_HELP");
             helpButton.PreferenceClick += HelpButton_PreferenceClick;
 
-            FindPreference("wifi_features").PreferenceClick += SettingsFragment_PreferenceClick;
+            FindPreference("wifi_features").PreferenceClick += WifiFeaturesPreferenceClick;
             FindPreference("STOP_LED").PreferenceClick += StopLedPreferenceClick;
             FindPreference("GREEN_LED").PreferenceClick += GreenLedPreferenceClick;
             FindPreference("RED_LED").PreferenceClick += RedLedPreferenceClick;
@@ -157,8 +157,8 @@ namespace KioskAndroid
 
         void ToggleVisitorModeClick(object sender, Preference.PreferenceClickEventArgs e)
         {
-            var checkboxi = sender as TwoStatePreference;
-            ToggleDisplayPreferences(checkboxi != null && checkboxi.Checked);
+            var checkbox = sender as TwoStatePreference;
+            ToggleDisplayPreferences(checkbox != null && checkbox.Checked);
         }
 
         void ToggleDisplayPreferences(bool isVisitor)
@@ -198,7 +198,7 @@ namespace KioskAndroid
             }
         }
 
-        void SettingsFragment_PreferenceClick(object sender, Preference.PreferenceClickEventArgs e)
+        void WifiFeaturesPreferenceClick(object sender, Preference.PreferenceClickEventArgs e)
         {
             if (!(sender is TwoStatePreference pref))
             {
@@ -330,8 +330,8 @@ namespace KioskAndroid
         {
             // The background service is stopped before leaving, whether the reminder screen is
             // shown or the app exits directly.
-            var stopSevice = new Intent(SettingsActivity.StaticSettingsActivityInstance.ApplicationContext, typeof(PositionCheckerService));
-            SettingsActivity.StaticSettingsActivityInstance.ApplicationContext.StopService(stopSevice);
+            var stopService = new Intent(SettingsActivity.StaticSettingsActivityInstance.ApplicationContext, typeof(PositionCheckerService));
+            SettingsActivity.StaticSettingsActivityInstance.ApplicationContext.StopService(stopService);
 
             if (!_kioskPreferences.IsNoRemind())
             {

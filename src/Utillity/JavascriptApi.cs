@@ -21,7 +21,7 @@ namespace KioskAndroid.Utillity
 
         [Export("getTimestamp")]
         [JavascriptInterface]
-        public void GetTimeStamp(string html)
+        public void GetTimeStamp(string timestamp)
         {
             try
             {
@@ -29,7 +29,7 @@ namespace KioskAndroid.Utillity
                 // The page passes epoch milliseconds as text, e.g. "1700000000000". Non-numeric
                 // input throws NumberFormatException and the previous timestamp is kept, so the
                 // freeze check keeps ageing it.
-                var ms = Long.ValueOf(html);
+                var ms = Long.ValueOf(timestamp);
                 calendar.TimeInMillis = (long)ms;
                 Log.Debug(Constants.Tag, "check KIOSKBrowser, lastTimestampChecked in ms: " + calendar.TimeInMillis);
                 KioskActivity.KioskActivityInstance.LastTimestampChecked = calendar;
@@ -37,7 +37,7 @@ namespace KioskAndroid.Utillity
             catch (NumberFormatException e)
             {
                 Log.Error(Constants.Tag, e.Message ?? "");
-                Log.Debug(Constants.Tag, "check KIOSKBrowser in exception, inner html is: " + html);
+                Log.Debug(Constants.Tag, "check KIOSKBrowser in exception, inner html is: " + timestamp);
                 Log.Debug(Constants.Tag,
                     "check KIOSKBrowser in exception, lastTimestampChecked in ms: " +
                     KioskActivity.KioskActivityInstance.LastTimestampChecked);
@@ -46,13 +46,13 @@ namespace KioskAndroid.Utillity
 
         [Export("initQrScan")]
         [JavascriptInterface]
-        public void InitQrScan(string html)
+        public void InitQrScan(string cancelText)
         {
             try
             {
                 // Only Java exceptions are caught here; a .NET exception from TriggerQrScan
                 // propagates.
-                KioskActivity.KioskActivityInstance.TriggerQrScan(html);
+                KioskActivity.KioskActivityInstance.TriggerQrScan(cancelText);
             }    
             catch (Java.Lang.Exception e)
             {
