@@ -83,7 +83,7 @@ namespace KioskAndroid
 						var powerManager = (PowerManager)ApplicationContext.GetSystemService(PowerService);
 						// API 20 and later report screen state through IsInteractive. Older
 						// versions use IsScreenOn.
-						if ((int)Build.VERSION.SdkInt > 19)
+						if (Build.VERSION.SdkInt > BuildVersionCodes.Kitkat)
 						{
 							if (!powerManager.IsInteractive)
 							{ // if screen is not already on, turn it on (get wake_lock)
@@ -146,7 +146,7 @@ namespace KioskAndroid
 				// app is in front, so the app's process must be in the foreground as well. Older
 				// versions take the single top running task. The kiosk and settings screens are
 				// matched by full component name, and the QR screen by its suffix.
-				if ((int)Build.VERSION.SdkInt >= 21)
+				if (Build.VERSION.SdkInt >= BuildVersionCodes.Lollipop)
 				{
 					var returnList = mngr.AppTasks;
 					var processInfo = new ActivityManager.RunningAppProcessInfo();

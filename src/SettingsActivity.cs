@@ -31,7 +31,7 @@ namespace KioskAndroid
             {
                 // LongVersionCode exists only from API 28, so older devices use the int
                 // VersionCode. Result looks like "2.3 (45) <build time>".
-                if ((int)Build.VERSION.SdkInt < 28)
+                if (Build.VERSION.SdkInt < BuildVersionCodes.P)
                 {
                     return PackageManager.GetPackageInfo(PackageName, 0).VersionName + " (" + PackageManager.GetPackageInfo(PackageName, 0).VersionCode + ") " + GetBuildTime();
                 }
@@ -82,8 +82,8 @@ namespace KioskAndroid
             // show the bars briefly before they hide again.
             int uiOptions = (int)view.SystemUiVisibility;
             int newUiOptions = uiOptions;
-            newUiOptions |= 4;
-            newUiOptions |= 2;
+            newUiOptions |= (int)SystemUiFlags.Fullscreen;
+            newUiOptions |= (int)SystemUiFlags.HideNavigation;
             newUiOptions |= (int)SystemUiFlags.ImmersiveSticky;
             view.SystemUiVisibility = (StatusBarVisibility)newUiOptions;
 

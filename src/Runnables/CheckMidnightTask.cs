@@ -73,7 +73,7 @@ namespace KioskAndroid.Runnables
         private bool IsKioskActivityOnTop()
         {
             var am = (ActivityManager)KioskActivity.KioskActivityInstance.GetSystemService(Context.ActivityService);
-            if ((int)Android.OS.Build.VERSION.SdkInt >= 21)
+            if (Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.Lollipop)
             {
                 var taskInfo = am.AppTasks;
                 return taskInfo.Count > 0 && (((taskInfo[0].TaskInfo.TopActivity.ToString()).Equals("ComponentInfo{com.telsavex.kiosk/kioskandroid.KioskActivity}", StringComparison.OrdinalIgnoreCase))

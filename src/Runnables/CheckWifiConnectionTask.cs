@@ -30,7 +30,7 @@ namespace KioskAndroid.Runnables
 
             var connectivityManager = (ConnectivityManager)KioskActivity.KioskActivityInstance.GetSystemService(Android.Content.Context.ConnectivityService);
 
-            if ((int)Android.OS.Build.VERSION.SdkInt >= 23)
+            if (Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.M)
             {
                 // Reconnect is tried with no active network, or when the active one is not
                 // connected.

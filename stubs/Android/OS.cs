@@ -9,6 +9,7 @@ namespace Android.OS
 	public enum BuildVersionCodes
 	{
 		Kitkat = 19,
+		Lollipop = 21,
 		M = 23,
 		N = 24,
 		P = 28
