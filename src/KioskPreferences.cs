@@ -54,8 +54,7 @@ namespace KioskAndroid
 
 		public string GetLatestSuccessfulUrl()
 		{
-			var cachedValue = PreferenceManager.GetDefaultSharedPreferences(_context).GetString(LatestSuccessfulUrl, Constants.WelcomeUrl);
-			return cachedValue;
+			return PreferenceManager.GetDefaultSharedPreferences(_context).GetString(LatestSuccessfulUrl, Constants.WelcomeUrl);
 		}
 
 		public bool IsReloadAtMidnightEnabled()

@@ -32,8 +32,7 @@ namespace KioskAndroid
             // it from dimming mid-scan.
             Window.AddFlags(WindowManagerFlags.Fullscreen | WindowManagerFlags.KeepScreenOn | WindowManagerFlags.ShowWhenLocked | WindowManagerFlags.LayoutInScreen);
             var decor = Window.DecorView;
-            var uiOptions = (int)decor.SystemUiVisibility;
-            var newUiOptions = uiOptions;
+            var newUiOptions = (int)decor.SystemUiVisibility;
 
             newUiOptions |= (int)SystemUiFlags.Fullscreen;
             newUiOptions |= (int)SystemUiFlags.HideNavigation;

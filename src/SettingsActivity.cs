@@ -80,8 +80,7 @@ namespace KioskAndroid
             View view = Window.DecorView;
             // The current flags are kept and extended, not replaced. Sticky immersive lets a swipe
             // show the bars briefly before they hide again.
-            int uiOptions = (int)view.SystemUiVisibility;
-            int newUiOptions = uiOptions;
+            int newUiOptions = (int)view.SystemUiVisibility;
             newUiOptions |= (int)SystemUiFlags.Fullscreen;
             newUiOptions |= (int)SystemUiFlags.HideNavigation;
             newUiOptions |= (int)SystemUiFlags.ImmersiveSticky;

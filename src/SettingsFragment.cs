@@ -66,8 +66,7 @@ namespace KioskAndroid
 
         public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
         {
-            var returnView = base.OnCreateView(inflater, container, savedInstanceState);
-            return returnView;
+            return base.OnCreateView(inflater, container, savedInstanceState);
         }
 
         public override void OnResume()
@@ -209,8 +208,7 @@ namespace KioskAndroid
             // happens only when Ok is pressed, and dismissing the dialog another way changes
             // nothing.
             var content = new TextView(SettingsActivity.StaticSettingsActivityInstance);
-            var preference = (TwoStatePreference)sender;
-            content.Text = preference.Checked ? "Turning on wifi" : "Disabling wifi features also turns off wifi";
+            content.Text = pref.Checked ? "Turning on wifi" : "Disabling wifi features also turns off wifi";
             content.Gravity = GravityFlags.Center;
             AlertDialog wifiWarningDialogue;
             using (var builder = new AlertDialog.Builder(
@@ -228,7 +226,7 @@ namespace KioskAndroid
             wifiWarningDialogue.GetButton((int)DialogButtonType.Positive).Click += (dialogueSender, dialogArgs) =>
             {
                 var wifimanager = (WifiManager) KioskActivity.KioskActivityInstance.GetSystemService(Context.WifiService);
-                if (preference.Checked)
+                if (pref.Checked)
                 {
                     if (!wifimanager.IsWifiEnabled)
                     {

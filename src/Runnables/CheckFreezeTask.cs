@@ -99,7 +99,7 @@ namespace KioskAndroid.Runnables
         /// </summary>
         private bool IsBrowserFrozen(Calendar cal1, Calendar cal2)
         {
-            const long factor = (1000); // to seconds
+            const long factor = 1000; // to seconds
             var timeInMilis1 = cal1.TimeInMillis;
             var timeInMilis2 = cal2.TimeInMillis;
             long differenceInMilis = (timeInMilis1 >= timeInMilis2) ?

@@ -152,8 +152,7 @@ namespace KioskAndroid.Utillity
             // Methods
             public override string ToString()
             {
-                int count = Count;
-                if (count == 0)
+                if (Count == 0)
                 {
                     return "";
                 }
