@@ -17,7 +17,6 @@ namespace KioskAndroid.Utillity
     /// </summary>
     public sealed class HttpUtility
     {
-        // Methods
         public static Dictionary<string, string> ParseQueryString(string query)
         {
             return ParseQueryString(query, Encoding.UTF8);
@@ -146,10 +145,8 @@ namespace KioskAndroid.Utillity
             }
         }
 
-        // Nested Types
         private sealed class HttpQSCollection : Dictionary<string, string>
         {
-            // Methods
             public override string ToString()
             {
                 if (Count == 0)
