@@ -44,7 +44,7 @@ namespace KioskAndroid
             SetContentView(KioskAndroid.Resource.Layout.QrFragmentActivity);
            
             var cancelButton = (Button)FindViewById(KioskAndroid.Resource.Id.cancelButton);
-            cancelButton.Click += (e, v) => OnBackPressed();
+            cancelButton.Click += (sender, e) => OnBackPressed();
             // Reads text from the kiosk activity, so this activity needs that instance to already
             // exist.
             cancelButton.Text = KioskActivity.KioskActivityInstance.CancelText;
